@@ -114,7 +114,7 @@ namespace digiVitGui
         /// Expects a colon-separated hex address; colons are stripped because PhysicalAddress.Parse
         /// reads the bare hex digits. A malformed string throws here, before the try block.
         /// </summary>
-        public static ICaptureDevice GetCaptureDevice(string strMacAddress)
+        public static ILiveDevice GetCaptureDevice(string strMacAddress)
         {
             string strMacNoPunct = strMacAddress.Replace(":", "");
             PhysicalAddress address = PhysicalAddress.Parse(strMacNoPunct);
@@ -129,9 +129,9 @@ namespace digiVitGui
                     return null;
                 }
 
-                foreach (ICaptureDevice dev in devices)
+                foreach (ILiveDevice dev in devices)
                 {
-                    string[] words = dev.Description.Split('\'');
+                    string[] words = (dev.Description ?? string.Empty).Split('\'');
                     // A description with exactly two single quotes yields three parts, and the
                     // quoted middle part is compared against "Microsoft"; others are compared
                     // whole.
@@ -249,7 +249,7 @@ namespace digiVitGui
                         configuration.SubnetMask = mask.ToString();
                         configuration.RawIpAddress = addr;
                         configuration.RawSubnetMask = mask;
-                        configuration.NetworkBits = (int)(uni.PrefixLength);
+                        configuration.NetworkBits = mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1'));
                         // With a /24 prefix, NetworkBits is 24 and AddressBits is 8.
                         configuration.AddressBits = 32 - configuration.NetworkBits;
                         configuration.LinkLocalAddress = configuration.IpAddress.StartsWith("169.254");

@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using System.Threading;
+using System.Configuration;
 
 namespace digiVitGui
 {
@@ -180,7 +181,7 @@ namespace digiVitGui
         private string                          m_strAppLogFileName;
         private string                          m_strInterface;                 // interface on which communication occurs
         private string                          m_strBroadcastMacAddress;       // for PCAP communication
-        private ICaptureDevice                  m_networkDevice;                // network interface used for discovery
+        private ILiveDevice                     m_networkDevice;                // network interface used for discovery
         private Ipv4Configuration               m_ipConfiguration;              // store IPv4 config info for 'm_networkDevice'
         private digiVitForm.PacketInformation   m_packetInfo;                   // information used to build packets 
         private PacketBuilder                   m_packetBuilder;                // object used to build test packets
@@ -287,10 +288,16 @@ namespace digiVitGui
                 if (m_strInterface == string.Empty)
                 {
                     //
-                    // Just use the 1st valid interface - this may not be useful for connecting with
-                    //   digiVITs though
+                    // Just use the 1st valid interface, or the one picked when several were probed - this
+                    //   may not be useful for connecting with digiVITs though
                     //
                     m_strInterface = interfaces[0];
+                    if (interfaces.Count > 1)
+                    {
+                        SelectAdapterForm dialog = new SelectAdapterForm(interfaces);
+                        dialog.ShowDialog();
+                        m_strInterface = dialog.GetChoice();
+                    }
                 }
                 sz = "Setting network interface to " + m_strInterface;
                 LogMessage(sz);
@@ -426,7 +433,7 @@ namespace digiVitGui
             foreach (string strInterface in interfaces)
             {
                 string physicalAddress  = NetworkInformation.GetPhysicalAddress(strInterface);
-                ICaptureDevice device   = NetworkInformation.GetCaptureDevice(physicalAddress);
+                ILiveDevice device      = NetworkInformation.GetCaptureDevice(physicalAddress);
                 if (device != null)
                 {
                     Ipv4Configuration ipInfo = new Ipv4Configuration();
@@ -825,7 +832,7 @@ namespace digiVitGui
 
                 // The loop polls the capture device with no sleep, so it keeps one core busy and
                 // blocks the UI thread for the whole wait.
-                RawCapture packet   = m_networkDevice.GetNextPacket();
+                RawCapture packet   = m_networkDevice.GetNextPacket(out PacketCapture e) == GetPacketStatus.PacketRead ? e.GetPacket() : null;
                 if (packet != null)
                 {
                     byte[] buf      = packet.Data;
@@ -894,12 +901,14 @@ namespace digiVitGui
 
 
         //
-        // Inline call to send a packet and see if a response is seen. 'm_expectedResponse' must be set to
-        //  'RawIpAddress' so the expected response from the target is formed.
+        // Inline call to broadcast an ARP request for 'rawTestAddress' and see if any device answers
+        //  for it.
         //
         public bool ArpForAddress(Byte[] rawTestAddress)
         {
             m_packetInfo.EtherType = "ARP";
+            m_packetInfo.DestMacAddress = m_strBroadcastMacAddress;
+            m_packetInfo.DestIpAddress = new IPAddress(rawTestAddress).ToString();
 
             List<byte> rawPacket = m_packetBuilder.BuildPacket();
             m_networkDevice.SendPacket(rawPacket.ToArray());
@@ -951,20 +960,19 @@ namespace digiVitGui
         {
             string json = JsonConvert.SerializeObject(m_digiVits, m_jsonSettings);
 
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://203.0.113.10/server/dv/post_dvs.php");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["CloudServerUrl"]);
 
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
 
-            using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
-            {
-                streamWriter.Write(json);
-            }
-
-            // Upload failures are ignored so that streaming keeps going; failures while writing
-            // the request body fall outside this try.
+            // Upload failures are ignored so that streaming keeps going.
             try
             {
+                using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    streamWriter.Write(json);
+                }
+
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
