@@ -65,7 +65,8 @@ def main():
         sequence, command = text[1], text[2:-3]
         print(command, flush=True)
         response = sequence + unit.answer(command)
-        sock.sendto((response + '#' + checksum(response)).encode('latin-1'), sender)
+        # NUL padding up to the 60-byte minimum that Ethernet hardware pads a frame to
+        sock.sendto((response + '#' + checksum(response)).encode('latin-1').ljust(18, b'\0'), sender)
         unit.move(command)
 
 
