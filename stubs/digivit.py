@@ -17,6 +17,7 @@ class Unit:
         self.interface = interface
         self.reading = 12000
         self.samples = None
+        self.address = None
 
     def answer(self, command):
         words = command.split()
@@ -39,17 +40,18 @@ class Unit:
         if command == 'U COLORADO':
             return '2'
         if words[:1] == ['SEA'] and len(words) == 5:
+            self.address = '.'.join(words[1:])
             return 'OK'
         if command == 'CF':
             return 'OK'
         return 'ERR ' + command
 
-    def move(self, command):
-        words = command.split()
-        if words[:1] == ['SEA'] and len(words) == 5:
-            address = '.'.join(words[1:])
+    # Takes the address that SEA gave, once its answer has gone out
+    def move(self):
+        if self.address:
             subprocess.run(['ip', 'addr', 'flush', 'dev', self.interface], check=True)
-            subprocess.run(['ip', 'addr', 'add', address + '/24', 'dev', self.interface], check=True)
+            subprocess.run(['ip', 'addr', 'add', self.address + '/24', 'dev', self.interface], check=True)
+            self.address = None
 
 
 def main():
@@ -67,7 +69,7 @@ def main():
         response = sequence + unit.answer(command)
         # NUL padding up to the 60-byte minimum that Ethernet hardware pads a frame to
         sock.sendto((response + '#' + checksum(response)).encode('latin-1').ljust(18, b'\0'), sender)
-        unit.move(command)
+        unit.move()
 
 
 if __name__ == '__main__':
