@@ -1188,6 +1188,7 @@ namespace digiVitGui
                 // only MacAddress and Note from it.
                 string json = JsonConvert.SerializeObject(m_digiVits, m_jsonSettings);
                 File.WriteAllText(m_strAppDataFileName, json);
+                m_storedDigiVits = new List<DigiVit>(m_digiVits);
             }
         }
 

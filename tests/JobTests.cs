@@ -135,6 +135,9 @@ namespace digiVitGui.Tests
                     Rig.Control<Button>(dialog, "btnOK").PerformClick();
                 });
                 Rig.RowMenu(form, Rig.Units(form).IndexOf(Unit(form, 2)), "AddNote_Clicked");
+
+                Rig.Control<Button>(form, "btnRunDiscovery").PerformClick();
+                Assert.Equal(strNote, Unit(form, 2).Note);
             }
             string strStored = File.ReadAllText(strIniFile);
 
