@@ -143,7 +143,7 @@ namespace digiVitGui
                     // The device must be opened before MacAddress is read, and it is closed again
                     // so the caller opens it fresh.
                     dev.Open();
-                    if (dev.MacAddress.Equals(address))
+                    if (address.Equals(dev.MacAddress))
                     {
                         dev.Close();
                         return dev;

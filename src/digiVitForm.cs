@@ -242,7 +242,7 @@ namespace digiVitGui
                 {
                     string strJson = reader.ReadToEnd();
 
-                    m_storedDigiVits = JsonConvert.DeserializeObject<List<DigiVit>>(strJson);
+                    m_storedDigiVits = JsonConvert.DeserializeObject<List<DigiVit>>(strJson, new DigiVitConverter());
                 }
             }
             
@@ -1186,9 +1186,15 @@ namespace digiVitGui
 
                 // The notes file gets the same fields as the cloud upload, but ReadJson restores
                 // only MacAddress and Note from it.
-                string json = JsonConvert.SerializeObject(m_digiVits, m_jsonSettings);
+                // Stored units not found in this run keep their notes.
+                List<DigiVit> digiVits = new List<DigiVit>(m_digiVits);
+                if (m_storedDigiVits != null)
+                {
+                    digiVits.AddRange(m_storedDigiVits.Where(stored => !m_digiVits.Any(found => found.MacAddress == stored.MacAddress)));
+                }
+                string json = JsonConvert.SerializeObject(digiVits, m_jsonSettings);
                 File.WriteAllText(m_strAppDataFileName, json);
-                m_storedDigiVits = new List<DigiVit>(m_digiVits);
+                m_storedDigiVits = digiVits;
             }
         }
 

@@ -154,6 +154,19 @@ namespace digiVitGui.Tests
 
                 Assert.Equal(strNote, Unit(form, 2).Note);
                 Assert.Equal(strStored, File.ReadAllText(strIniFile));
+
+                // A note saved while unit 2 is not answering keeps unit 2's note
+                Rig.Shell("ip -n dvbr link set u2 down");
+                Rig.Control<Button>(form, "btnRunDiscovery").PerformClick();
+                Rig.WhenOpen<NoteForm>(dialog =>
+                {
+                    Rig.Control<TextBox>(dialog, "txtNote").Text = "unit 1";
+                    Rig.Control<Button>(dialog, "btnOK").PerformClick();
+                });
+                Rig.RowMenu(form, Rig.Units(form).IndexOf(Unit(form, 1)), "AddNote_Clicked");
+                Rig.Shell("ip -n dvbr link set u2 up; sleep 1");
+                Rig.Control<Button>(form, "btnRunDiscovery").PerformClick();
+                Assert.Equal(strNote, Unit(form, 2).Note);
             }
         }
 
