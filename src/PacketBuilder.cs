@@ -122,15 +122,15 @@ namespace digiVitGui
 
             string strMacNoPunct = m_packetInfo.SourceMacAddress.Replace(":", "");
             PhysicalAddress address = PhysicalAddress.Parse(strMacNoPunct);
-            byte[] arrayMac = address.GetAddressBytes();
-            foreach (byte b in arrayMac)
+            byte[] arrayBytes = address.GetAddressBytes();
+            foreach (byte b in arrayBytes)
             {
                 bytes.Add(b);
             }
 
             IPAddress srcIpV4 = IPAddress.Parse(m_packetInfo.SourceIpAddress);
-            arrayMac = srcIpV4.GetAddressBytes();
-            foreach (byte b in arrayMac)
+            arrayBytes = srcIpV4.GetAddressBytes();
+            foreach (byte b in arrayBytes)
             {
                 bytes.Add(b);
             }
@@ -141,8 +141,8 @@ namespace digiVitGui
             }
 
             IPAddress destIpV4 = IPAddress.Parse(m_packetInfo.DestIpAddress);
-            arrayMac = destIpV4.GetAddressBytes();
-            foreach (byte b in arrayMac)
+            arrayBytes = destIpV4.GetAddressBytes();
+            foreach (byte b in arrayBytes)
             {
                 bytes.Add(b);
             }
@@ -207,11 +207,11 @@ namespace digiVitGui
             bytes.Add(b2);
 
             Random rand = new Random();
-            byte[] arrayMac = new byte[2];
+            byte[] arrayBytes = new byte[2];
             // The 16-bit identification field is random per packet.
-            rand.NextBytes(arrayMac);
-            bytes.Add(arrayMac[0]);
-            bytes.Add(arrayMac[1]);
+            rand.NextBytes(arrayBytes);
+            bytes.Add(arrayBytes[0]);
+            bytes.Add(arrayBytes[1]);
 
             bytes.Add(0); // flags
             bytes.Add(0);
@@ -223,15 +223,15 @@ namespace digiVitGui
             bytes.Add(0);
 
             IPAddress srcIpV4 = IPAddress.Parse(m_packetInfo.SourceIpAddress);
-            arrayMac = srcIpV4.GetAddressBytes();
-            foreach (byte b in arrayMac)
+            arrayBytes = srcIpV4.GetAddressBytes();
+            foreach (byte b in arrayBytes)
             {
                 bytes.Add(b);
             }
 
             IPAddress destIpV4 = IPAddress.Parse(m_packetInfo.DestIpAddress);
-            arrayMac = destIpV4.GetAddressBytes();
-            foreach (byte b in arrayMac)
+            arrayBytes = destIpV4.GetAddressBytes();
+            foreach (byte b in arrayBytes)
             {
                 bytes.Add(b);
             }

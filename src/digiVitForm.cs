@@ -163,12 +163,12 @@ namespace digiVitGui
                                             object existingValue, JsonSerializer serializer)
             {
                 JObject srcObject   = JObject.Load(reader);
-                DigiVit DigiVit     = new DigiVit();
+                DigiVit digiVit     = new DigiVit();
 
-                DigiVit.MacAddress  = (string) srcObject["MacAddress"];
-                DigiVit.Note        = (string) srcObject["Note"];
+                digiVit.MacAddress  = (string) srcObject["MacAddress"];
+                digiVit.Note        = (string) srcObject["Note"];
 
-                return DigiVit;
+                return digiVit;
             } 
         }
 
@@ -190,8 +190,8 @@ namespace digiVitGui
         private System.Windows.Forms.ContextMenu m_contextMenu;                 // right-click menu that pops-up if required
         private int                             m_nDataGridRowClicked;          // which row of data table has been right-clicked
         private int                             m_nDataGridColClicked;          // which column of data table has been right-clicked
-        private TimerFunction					m_currentFuntion;				// context for timer events
-        private System.Windows.Forms.Timer      m_currentReading;               // timer for updated values
+        private TimerFunction					m_currentFunction;				// context for timer events
+        private System.Windows.Forms.Timer      m_timer;                        // timer for updated values
         private JsonSerializerSettings          m_jsonSettings;                 // settings for converting digiVit's to a JSON message for upload
         private DateTime                        m_epochStart;                   // base time used to calculate UNIX-style Epoch time
         private List<DigiVit>                   m_storedDigiVits;               // digiVIT list read from previous file for keeping notes
@@ -259,12 +259,12 @@ namespace digiVitGui
 
             // The first 500 ms tick stops the timer and refreshes the table, after the form has
             // finished loading.
-            m_currentFuntion			= TimerFunction.DELAYED_INITIALIZATION;
+            m_currentFunction			= TimerFunction.DELAYED_INITIALIZATION;
 
-            m_currentReading            = new System.Windows.Forms.Timer();
-            m_currentReading.Interval   = 500;
-            m_currentReading.Tick       += new EventHandler(OnTimer);
-            m_currentReading.Start();
+            m_timer                     = new System.Windows.Forms.Timer();
+            m_timer.Interval            = 500;
+            m_timer.Tick                += new EventHandler(OnTimer);
+            m_timer.Start();
 
             m_epochStart                = new DateTime(1970, 1, 1);
             m_expectedResponse          = new List<KeyValuePair<int, byte>>();
@@ -403,10 +403,10 @@ namespace digiVitGui
         /// </summary>
         public void HandleTimerEvent()
         {
-			switch (m_currentFuntion)
+			switch (m_currentFunction)
 			{
                 case TimerFunction.DELAYED_INITIALIZATION:
-                    m_currentReading.Stop();
+                    m_timer.Stop();
                     UpdateTable();
                     break;
 
@@ -659,28 +659,28 @@ namespace digiVitGui
                 //
                 return;
             }
-            DigiVit nextData    = m_digiVits[nFindIndex];
+            DigiVit digiVit     = m_digiVits[nFindIndex];
 
-            nextData.LastTxCommand  = digiVitRsp.LastTxCommand;
-            nextData.LastRxPacket   = digiVitRsp.LastRxPacket;
-            nextData.LastRxResponse = digiVitRsp.LastRxResponse;
+            digiVit.LastTxCommand   = digiVitRsp.LastTxCommand;
+            digiVit.LastRxPacket    = digiVitRsp.LastRxPacket;
+            digiVit.LastRxResponse  = digiVitRsp.LastRxResponse;
 
-            if (nextData.LastTxCommand == "MD")
+            if (digiVit.LastTxCommand == "MD")
             {
-                bool bOk = int.TryParse(nextData.LastRxResponse, out int nReading);
+                bool bOk = int.TryParse(digiVit.LastRxResponse, out int nReading);
                 if (bOk)
                 {
                     double lReading         = nReading / 1000.0;
-                    nextData.LastReading    = lReading.ToString();
-                    nextData.TimeStamp      = System.DateTime.Now.ToString();
+                    digiVit.LastReading     = lReading.ToString();
+                    digiVit.TimeStamp       = System.DateTime.Now.ToString();
                     // Whole seconds since 1970-01-01 UTC, the value sent as "Timestamp" in the
                     // JSON.
-                    nextData.UnixEpochTime  = (UInt64) DateTime.UtcNow.Subtract(m_epochStart).TotalSeconds;
+                    digiVit.UnixEpochTime   = (UInt64) DateTime.UtcNow.Subtract(m_epochStart).TotalSeconds;
                 }
             }
-            else if (nextData.LastTxCommand == "MEK")
+            else if (digiVit.LastTxCommand == "MEK")
             {
-                nextData.Temperature = nextData.LastRxResponse;
+                digiVit.Temperature = digiVit.LastRxResponse;
             }
         }
  
@@ -758,14 +758,13 @@ namespace digiVitGui
             m_expectedResponse.Add(new KeyValuePair<int, byte>( 4, m_packetInfo.RawSourceMac[4]));
             m_expectedResponse.Add(new KeyValuePair<int, byte>( 5, m_packetInfo.RawSourceMac[5]));
 
-            // Bytes 12 and 13 hold the EtherType, high byte first (network order); despite their
-            // names nLowByte carries the high byte and nHighByte the low byte. For IPv4, 0x0800
-            // gives 0x08 then 0x00.
+            // Bytes 12 and 13 hold the EtherType, high byte first (network order). For IPv4,
+            // 0x0800 gives 0x08 then 0x00.
             int lEtherType = PacketBuilder.GetEtherType(m_packetInfo.EtherType);
-            byte nLowByte  = (byte) (lEtherType >> 8);
-            byte nHighByte = (byte)  lEtherType;
-            m_expectedResponse.Add(new KeyValuePair<int, byte>(12, nLowByte));
-            m_expectedResponse.Add(new KeyValuePair<int, byte>(13, nHighByte));
+            byte nHighByte = (byte) (lEtherType >> 8);
+            byte nLowByte  = (byte)  lEtherType;
+            m_expectedResponse.Add(new KeyValuePair<int, byte>(12, nHighByte));
+            m_expectedResponse.Add(new KeyValuePair<int, byte>(13, nLowByte));
 
             if (m_packetInfo.EtherType == "IPv4")
             {
@@ -787,15 +786,15 @@ namespace digiVitGui
                 //
                 // Form UDP ports
                 //
-                nLowByte = (byte)  (m_packetInfo.DestUdpPort >> 8);
-                nHighByte = (byte)  m_packetInfo.DestUdpPort;
-                m_expectedResponse.Add(new KeyValuePair<int, byte>(34, nLowByte));
-                m_expectedResponse.Add(new KeyValuePair<int, byte>(35, nHighByte));
+                nHighByte = (byte)  (m_packetInfo.DestUdpPort >> 8);
+                nLowByte = (byte)  m_packetInfo.DestUdpPort;
+                m_expectedResponse.Add(new KeyValuePair<int, byte>(34, nHighByte));
+                m_expectedResponse.Add(new KeyValuePair<int, byte>(35, nLowByte));
 
-                nLowByte = (byte) (m_packetInfo.SourceUdpPort >> 8);
-                nHighByte = (byte) m_packetInfo.SourceUdpPort;
-                m_expectedResponse.Add(new KeyValuePair<int, byte>(36, nLowByte));
-                m_expectedResponse.Add(new KeyValuePair<int, byte>(37, nHighByte));
+                nHighByte = (byte) (m_packetInfo.SourceUdpPort >> 8);
+                nLowByte = (byte) m_packetInfo.SourceUdpPort;
+                m_expectedResponse.Add(new KeyValuePair<int, byte>(36, nHighByte));
+                m_expectedResponse.Add(new KeyValuePair<int, byte>(37, nLowByte));
             }
         }
 
@@ -880,8 +879,7 @@ namespace digiVitGui
 								// keep IpAddress unset.
 								if ((buf[12] == 0x08) && (buf[13] == 0x00))
 								{
-									macAddr					= buf.Skip(26).Take(4).ToArray();
-									digiVit.RawIpAddress	= new IPAddress(macAddr);
+									digiVit.RawIpAddress	= new IPAddress(buf.Skip(26).Take(4).ToArray());
 									digiVit.IpAddress		= digiVit.RawIpAddress.ToString();
 								}
 							}
@@ -1265,19 +1263,19 @@ namespace digiVitGui
         {
             // The timer is stopped by this point unless streaming is running, because the
             // delayed-initialisation tick stops it.
-            if (m_currentReading.Enabled)
+            if (m_timer.Enabled)
             {
                 btnSendToCloud.Text = "Stream Data to Cloud";
-                m_currentReading.Stop();
+                m_timer.Stop();
             }
             else
             {
                 btnSendToCloud.Text = "Stop Streaming to Cloud";
-                m_currentFuntion = TimerFunction.STREAM_TO_CLOUD;
+                m_currentFunction = TimerFunction.STREAM_TO_CLOUD;
                 // Once streaming starts the function stays STREAM_TO_CLOUD, so later restarts also
                 // stream, every 5 s.
-                m_currentReading.Interval = 5000;
-                m_currentReading.Start();
+                m_timer.Interval = 5000;
+                m_timer.Start();
             }
         }
     }

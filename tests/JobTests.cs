@@ -245,9 +245,9 @@ namespace digiVitGui.Tests
                 Rig.Shell("pkill -f stubs/cloud.py; sleep 1");
                 form.HandleTimerEvent();
 
-                Assert.True(Rig.Get<Timer>(form, "m_currentReading").Enabled);
+                Assert.True(Rig.Get<Timer>(form, "m_timer").Enabled);
                 button.PerformClick();
-                Assert.False(Rig.Get<Timer>(form, "m_currentReading").Enabled);
+                Assert.False(Rig.Get<Timer>(form, "m_timer").Enabled);
             }
         }
     }
