@@ -35,7 +35,6 @@ namespace digiVitGui
 
             foreach (NetworkInterface adapter in nics)
             {
-                IPInterfaceProperties properties = adapter.GetIPProperties();
                 digiVitForm.GetInstance().LogMessage("");
                 digiVitForm.GetInstance().LogMessage(adapter.Description);
                 // Underlines the description with '=' characters of the same length.
@@ -77,7 +76,6 @@ namespace digiVitGui
         /// </summary>
         public static string GetPhysicalAddress(string strInterface)
         {
-            IPGlobalProperties computerProperties = IPGlobalProperties.GetIPGlobalProperties();
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
 
             if (nics == null || nics.Length < 1)
@@ -198,8 +196,7 @@ namespace digiVitGui
             {
                 if (adapter.Description == strName)
                 {
-                    IPInterfaceProperties properties = adapter.GetIPProperties();
-                    return properties;
+                    return adapter.GetIPProperties();
                 }
             }
             return null;

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace digiVitGui

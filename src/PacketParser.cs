@@ -68,10 +68,6 @@ namespace digiVitGui
                 // Hex digits are compared as uppercase, the same format the sender uses.
                 if (c1 != strChecksumHexDigits[0] || c2 != strChecksumHexDigits[1])
                 {
-                    string strErrorMessage = string.Empty;
-                    strErrorMessage += c1;
-                    strErrorMessage += c2;
-
                     digiVit.RxPacketError = true;
                     continue;
                 }

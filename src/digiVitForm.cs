@@ -974,7 +974,7 @@ namespace digiVitGui
                 var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    var result = streamReader.ReadToEnd();
+                    streamReader.ReadToEnd();
                 }
             }
             catch (Exception)
