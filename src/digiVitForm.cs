@@ -1188,7 +1188,7 @@ namespace digiVitGui
                 List<DigiVit> digiVits = new List<DigiVit>(m_digiVits);
                 if (m_storedDigiVits != null)
                 {
-                    digiVits.AddRange(m_storedDigiVits.Where(stored => !m_digiVits.Any(found => found.MacAddress == stored.MacAddress)));
+                    digiVits.AddRange(m_storedDigiVits.Where(stored => FindIndex(stored) == -1));
                 }
                 string json = JsonConvert.SerializeObject(digiVits, m_jsonSettings);
                 File.WriteAllText(m_strAppDataFileName, json);
